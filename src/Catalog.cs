@@ -4,6 +4,9 @@ using System.Linq;
 
 namespace LorlaTro.Setup
 {
+    // how a driver group is installed; every group of the catalog is DirectUnidrv
+    public enum InstallMethod { DirectUnidrv, InfPackage }
+
     // an installation group: one or more models that share a driver file set
     public class DriverGroup
     {
