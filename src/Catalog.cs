@@ -49,9 +49,9 @@ namespace LorlaTro.Setup
         {
             var l = new List<string>(ids);
             // Every model also matches on its own name, both with and without hyphens, e.g.
-            // BC-85AC adds LORLATROBC85AC and LORLATROBC-85AC.
-            l.Add("LORLATRO" + name.Replace("-", "").ToUpperInvariant());
-            l.Add("LORLATRO" + name.ToUpperInvariant());
+            // BC-85AC adds LORLATROBC85AC and LORLATROBC-85AC; spaces go, as Detect drops them.
+            l.Add("LORLATRO" + name.Replace("-", "").Replace(" ", "").ToUpperInvariant());
+            l.Add("LORLATRO" + name.Replace(" ", "").ToUpperInvariant());
             return new PrinterModel { Name = name, GroupId = group, Family = family, UsbIds = l.ToArray() };
         }
         static PrinterModel WiFiModel(PrinterModel m) { m.WiFi = true; return m; }

@@ -224,6 +224,11 @@ namespace LorlaTro.Setup
             int nb = 19200;
             var speedHost = new ContentControl { Margin = new Thickness(0, 18, 0, 0) };
             var now = T.Text("", 12.5, T.Sub, false, System.Windows.TextWrapping.Wrap);
+            // The baud this computer's port gets on "Save settings"; it shows the rate load reads.
+            var nbBox = new ComboBox { FontSize = 14, Padding = new Thickness(8, 7, 8, 7), Width = 125, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
+            foreach (var r in new[] { "9600", "19200", "38400", "57600", "115200" }) nbBox.Items.Add(r);
+            nbBox.SelectionChanged += delegate { if (nbBox.SelectedItem != null) nb = int.Parse((string)nbBox.SelectedItem); };
+            speedHost.Content = T.Col(T.Text("Baud rate", 12.5, T.Sub, true, System.Windows.TextWrapping.Wrap), T.M(nbBox, 0, 6, 0, 0));
 
             Action load = () => Task.Run(() =>
             {
@@ -235,6 +240,7 @@ namespace LorlaTro.Setup
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
                     nb = b;
+                    nbBox.SelectedItem = b.ToString();
                     now.Text = b > 0 ? "This port currently talks at " + b + "." : "Could not read this port now — is the printer on, and the cable connected?";
                 }));
             });
