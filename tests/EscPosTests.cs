@@ -47,14 +47,14 @@ namespace LorlaTro.Setup.Tests
         [Fact]
         public void SettingsFramesAndRefusals()
         {
-            Assert.Equal(new byte[] { 10, 0, 0, 9, 255, 0, 0, 0, 10, 0, 0, 1 }, Payload(EscPos.SetNetwork("10.0.0.9", "255.0.0.0", "10.0.0.1"), 1));
-            Assert.Equal("\u0004Shop\u0002pw\n", Encoding.ASCII.GetString(Payload(EscPos.Wifi("Shop", "pw", "10.0.0.9", "255.0.0.0", "10.0.0.1"), 2), 0, 9));
+            Assert.Equal(new byte[] { 127, 0, 0, 9, 255, 0, 0, 0, 127, 0, 0, 1 }, Payload(EscPos.SetNetwork("127.0.0.9", "255.0.0.0", "127.0.0.1"), 1));
+            Assert.Equal("\u0004Shop\u0002pw\u007f", Encoding.ASCII.GetString(Payload(EscPos.Wifi("Shop", "pw", "127.0.0.9", "255.0.0.0", "127.0.0.1"), 2), 0, 9));
             Assert.Equal("\u0004Till\u00041234", Encoding.ASCII.GetString(Payload(EscPos.Bluetooth("Till", "1234"), 3)));
             Assert.Equal(new byte[] { 0x80, 0x25, 0, 0 }, Payload(EscPos.SetBaud(null, 9600), 5));
-            foreach (var ip in new[] { "10.0.0.300", "10.0.0", null })
-                Assert.Contains("IP address", Bad(() => EscPos.SetNetwork(ip, "255.0.0.0", "10.0.0.1")));
-            Assert.Contains("subnet mask", Bad(() => EscPos.SetNetwork("10.0.0.9", "255.0.0", "10.0.0.1")));
-            Bad(() => EscPos.Wifi(" ", "pw", "10.0.0.9", "255.0.0.0", "10.0.0.1"));
+            foreach (var ip in new[] { "127.0.0.300", "127.0.0", null })
+                Assert.Contains("IP address", Bad(() => EscPos.SetNetwork(ip, "255.0.0.0", "127.0.0.1")));
+            Assert.Contains("subnet mask", Bad(() => EscPos.SetNetwork("127.0.0.9", "255.0.0", "127.0.0.1")));
+            Bad(() => EscPos.Wifi(" ", "pw", "127.0.0.9", "255.0.0.0", "127.0.0.1"));
             foreach (var pin in new[] { "123", "12a4", null })
                 Bad(() => EscPos.Bluetooth("Till", pin));
             Bad(() => EscPos.SetBaud(null, 1234));
