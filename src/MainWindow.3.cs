@@ -148,8 +148,8 @@ namespace LorlaTro.Setup
 
         PrinterModel InstalledModel(string name, List<string> installed, UsbPrinter usb)
         {
-            var p = installed.Select(x => x.Split('|')).FirstOrDefault(x => x[0] == name);
-            return (p != null && p.Length > 2 ? Catalog.ModelForDriver(p[2]) : null) ?? Catalog.Detect(name) ?? (usb != null ? usb.Detected : null);
+            // its driver, then its name, as for any target; then what the USB port detected
+            return ModelForTarget(name, installed) ?? (usb != null ? usb.Detected : null);
         }
 
         // numbers are padded so BC-99AC sorts before BC-100AC
