@@ -227,7 +227,8 @@ namespace LorlaTro.Setup
                                 using (var k = p.OpenSubKey(dev + @"\Device Parameters"))
                                 {
                                     var port = k != null ? k.GetValue("PortName") as string : null;
-                                    if (!string.IsNullOrEmpty(port) && Cfg.IsPresent(@"BTHENUM\" + prof + @"\" + dev)) return port;
+                                    // A stale node of an earlier pairing is passed over.
+                                    if (string.IsNullOrEmpty(port) || !Cfg.IsPresent(@"BTHENUM\" + prof + @"\" + dev)) continue;
                                     if (!string.IsNullOrEmpty(port)) return port;
                                 }
                         }

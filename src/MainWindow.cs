@@ -227,23 +227,25 @@ namespace LorlaTro.Setup
             // The baud this computer's port gets on "Save settings"; it shows the rate load reads.
             var nbBox = new ComboBox { FontSize = 14, Padding = new Thickness(8, 7, 8, 7), Width = 125, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
             foreach (var r in new[] { "9600", "19200", "38400", "57600", "115200" }) nbBox.Items.Add(r);
+            nbBox.SelectedItem = nb.ToString();
             nbBox.SelectionChanged += delegate { if (nbBox.SelectedItem != null) nb = int.Parse((string)nbBox.SelectedItem); };
             speedHost.Content = T.Col(T.Text("Baud rate", 12.5, T.Sub, true, System.Windows.TextWrapping.Wrap), T.M(nbBox, 0, 6, 0, 0));
 
-            Action load = () => Task.Run(() =>
+            // The port is taken on the UI thread; the read runs on a worker thread.
+            Action load = () => { var cp = curPort(); Task.Run(() =>
             {
                 int b;
                 // A failed read gives 0, which the status line reports as an unreadable port.
-                try { b = Engine.ReadSerial(curPort()); } catch { b = 0; }
+                try { b = Engine.ReadSerial(cp); } catch { b = 0; }
                 // Results come back on a worker thread, so nb and the status line are updated
                 // through the dispatcher.
                 Dispatcher.BeginInvoke((Action)(() =>
                 {
-                    nb = b;
-                    nbBox.SelectedItem = b.ToString();
+                    // A failed read keeps the chosen rate.
+                    if (b > 0) { nb = b; nbBox.SelectedItem = b.ToString(); }
                     now.Text = b > 0 ? "This port currently talks at " + b + "." : "Could not read this port now — is the printer on, and the cable connected?";
                 }));
-            });
+            }); };
             portBox.SelectionChanged += delegate { load(); };
             bool nf = true;
             Action<string> showDensity = (p) => ShowDensity(p);
@@ -257,9 +259,9 @@ namespace LorlaTro.Setup
                 // are refused.
                 if (p.Length == 0 || !System.Text.RegularExpressions.Regex.IsMatch(p, @"^COM\d+$", System.Text.RegularExpressions.RegexOptions.IgnoreCase)) { StatusText.Text = "Enter a port like COM6."; return; }
                 StatusText.Text = "Writing to the printer…";
-                // The page returns to ShowTools whether or not the write succeeded, because errors
-                // from WriteSerial are swallowed here.
-                Task.Run(() => { try { Engine.WriteSerial(p, nb); } catch { }; Dispatcher.BeginInvoke((Action)(() => ShowTools())); });
+                // The page returns to ShowTools once the write succeeded; a failure is shown on the
+                // status line.
+                Task.Run(() => { try { Engine.WriteSerial(p, nb); } catch (Exception ex) { Dispatcher.BeginInvoke((Action)(() => StatusText.Text = ex.Message)); return; }; Dispatcher.BeginInvoke((Action)(() => ShowTools())); });
             };
             var testPrint = T.Button("Test print", T.Kind.Secondary, "\uE749");
             testPrint.Margin = new Thickness(10, 0, 0, 0);
