@@ -229,7 +229,7 @@ namespace LorlaTro.Setup
                                     var port = k != null ? k.GetValue("PortName") as string : null;
                                     // A stale node of an earlier pairing is passed over.
                                     if (string.IsNullOrEmpty(port) || !Cfg.IsPresent(@"BTHENUM\" + prof + @"\" + dev)) continue;
-                                    if (!string.IsNullOrEmpty(port)) return port;
+                                    return port;
                                 }
                         }
                 }

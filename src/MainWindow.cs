@@ -226,7 +226,7 @@ namespace LorlaTro.Setup
             var now = T.Text("", 12.5, T.Sub, false, System.Windows.TextWrapping.Wrap);
             // The baud this computer's port gets on "Save settings"; it shows the rate load reads.
             var nbBox = new ComboBox { FontSize = 14, Padding = new Thickness(8, 7, 8, 7), Width = 125, HorizontalAlignment = System.Windows.HorizontalAlignment.Left };
-            foreach (var r in new[] { "9600", "19200", "38400", "57600", "115200" }) nbBox.Items.Add(r);
+            foreach (var r in EscPos.PrinterBauds(null)) nbBox.Items.Add(r.ToString());
             nbBox.SelectedItem = nb.ToString();
             nbBox.SelectionChanged += delegate { if (nbBox.SelectedItem != null) nb = int.Parse((string)nbBox.SelectedItem); };
             speedHost.Content = T.Col(T.Text("Baud rate", 12.5, T.Sub, true, System.Windows.TextWrapping.Wrap), T.M(nbBox, 0, 6, 0, 0));
