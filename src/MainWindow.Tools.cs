@@ -247,8 +247,6 @@ namespace LorlaTro.Setup
                 }));
             }); };
             portBox.SelectionChanged += delegate { load(); };
-            bool nf = true;
-            Action<string> showDensity = (p) => ShowDensity(p);
             load();
 
             var apply = T.Button("Save settings", T.Kind.Primary, "\uE73E");
@@ -272,7 +270,7 @@ namespace LorlaTro.Setup
                 Safe(() => Engine.SendTo(p, EscPos.TestReceipt(null, p, p), "Test"), "Test receipt sent.");
             };
 
-            var speedCard = PrinterSpeedCard(installed, comPorts, showDensity);
+            var speedCard = PrinterSpeedCard(installed, comPorts, ShowDensity);
             var leftPanel = T.Col(speedCard,
                 T.M(T.Card(T.Col(
                     T.Text("2.  This computer's serial port", 15, T.Ink, true, System.Windows.TextWrapping.Wrap),
