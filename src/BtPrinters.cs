@@ -39,7 +39,7 @@ namespace LorlaTro.Setup
         /// from this layout.
         /// </summary>
         [StructLayout(LayoutKind.Sequential)]
-        struct SP
+        struct SearchParams
         {
             public uint dwSize;
             public int fReturnAuthenticated, fReturnRemembered, fReturnUnknown, fReturnConnected, fIssueInquiry;
@@ -48,41 +48,41 @@ namespace LorlaTro.Setup
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        struct ST { public ushort Year, Month, Day, Hour, Minute, Second, Milliseconds, Reserved; }
+        struct SystemTime { public ushort Year, Month, Day, Hour, Minute, Second, Milliseconds, Reserved; }
 
         /// <summary>
         /// Name is a fixed 248-character inline buffer; changing SizeConst changes dwSize and the
         /// native call rejects the struct.
         /// </summary>
         [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
-        struct DI
+        struct DeviceInfo
         {
             public uint dwSize;
             public ulong Address;
             public uint Cod;
             public int fConnected, fRemembered, fAuthenticated;
-            public ST stLastSeen, stLastUsed;
+            public SystemTime stLastSeen, stLastUsed;
             [MarshalAs(UnmanagedType.ByValTStr, SizeConst = 248)]
             public string Name;
         }
 
         [StructLayout(LayoutKind.Sequential)]
-        struct RP { public uint dwSize; }
+        struct RadioParams { public uint dwSize; }
 
         [DllImport("bthprops.cpl", SetLastError = true)]
-        static extern IntPtr BluetoothFindFirstDevice(ref SP p, ref DI d);
+        static extern IntPtr BluetoothFindFirstDevice(ref SearchParams p, ref DeviceInfo d);
         [DllImport("bthprops.cpl", SetLastError = true)]
-        static extern bool BluetoothFindNextDevice(IntPtr h, ref DI d);
+        static extern bool BluetoothFindNextDevice(IntPtr h, ref DeviceInfo d);
         [DllImport("bthprops.cpl")]
         static extern bool BluetoothFindDeviceClose(IntPtr h);
         [DllImport("bthprops.cpl", SetLastError = true)]
-        static extern IntPtr BluetoothFindFirstRadio(ref RP p, out IntPtr radio);
+        static extern IntPtr BluetoothFindFirstRadio(ref RadioParams p, out IntPtr radio);
         [DllImport("bthprops.cpl")]
         static extern bool BluetoothFindRadioClose(IntPtr h);
         [DllImport("bthprops.cpl", CharSet = CharSet.Unicode)]
-        static extern uint BluetoothAuthenticateDevice(IntPtr hwnd, IntPtr radio, ref DI d, string pin, uint pinLen);
+        static extern uint BluetoothAuthenticateDevice(IntPtr hwnd, IntPtr radio, ref DeviceInfo d, string pin, uint pinLen);
         [DllImport("bthprops.cpl")]
-        static extern uint BluetoothSetServiceState(IntPtr radio, ref DI d, ref Guid service, uint flags);
+        static extern uint BluetoothSetServiceState(IntPtr radio, ref DeviceInfo d, ref Guid service, uint flags);
         [DllImport("bthprops.cpl")]
         static extern uint BluetoothRemoveDevice(ref ulong address);
         [DllImport("kernel32")]
@@ -94,7 +94,7 @@ namespace LorlaTro.Setup
             {
                 try
                 {
-                    var p = new RP { dwSize = (uint)Marshal.SizeOf(typeof(RP)) };
+                    var p = new RadioParams { dwSize = (uint)Marshal.SizeOf(typeof(RadioParams)) };
                     IntPtr radio;
                     var h = BluetoothFindFirstRadio(ref p, out radio);
                     // A zero handle means no radio was found, so there is nothing to close.
@@ -110,14 +110,14 @@ namespace LorlaTro.Setup
         public static List<BtDevice> Scan(int seconds)
         {
             var list = new List<BtDevice>();
-            var p = new SP
+            var p = new SearchParams
             {
-                dwSize = (uint)Marshal.SizeOf(typeof(SP)),
+                dwSize = (uint)Marshal.SizeOf(typeof(SearchParams)),
                 fReturnAuthenticated = 1, fReturnRemembered = 1, fReturnUnknown = 1,
                 fReturnConnected = 1, fIssueInquiry = 1,
                 cTimeoutMultiplier = (byte)Math.Max(1, Math.Min(48, seconds * 100 / 128))
             };
-            var d = new DI { dwSize = (uint)Marshal.SizeOf(typeof(DI)) };
+            var d = new DeviceInfo { dwSize = (uint)Marshal.SizeOf(typeof(DeviceInfo)) };
             var h = BluetoothFindFirstDevice(ref p, ref d);
             // A zero handle means either no devices or a failure; both give an empty list, with
             // the error code logged.
@@ -139,7 +139,7 @@ namespace LorlaTro.Setup
                         Paired = d.fAuthenticated != 0
                     });
                 // dwSize is set again before every next call so the native side sees a valid size.
-                d.dwSize = (uint)Marshal.SizeOf(typeof(DI));
+                d.dwSize = (uint)Marshal.SizeOf(typeof(DeviceInfo));
             } while (BluetoothFindNextDevice(h, ref d));
             BluetoothFindDeviceClose(h);
             foreach (var x in list)
@@ -148,11 +148,11 @@ namespace LorlaTro.Setup
             return list.OrderByDescending(x => x.IsPrinter).ThenBy(x => x.Name).ToList();
         }
 
-        static DI Info(BtDevice b)
+        static DeviceInfo Info(BtDevice b)
         {
             // Only the address and name are filled; the other fields stay zero for the pairing and
             // service calls.
-            return new DI { dwSize = (uint)Marshal.SizeOf(typeof(DI)), Address = b.Address, Name = b.Name ?? "" };
+            return new DeviceInfo { dwSize = (uint)Marshal.SizeOf(typeof(DeviceInfo)), Address = b.Address, Name = b.Name ?? "" };
         }
 
         // returns the com port the printer can be reached on

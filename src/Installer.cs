@@ -114,11 +114,10 @@ namespace LorlaTro.Setup
         public static string DriversZip = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "Drivers.zip");
         // as InstallRequest.TcpPort
         const int RawPort = 9100;
-        const string W = "winspool.drv";
-        const CharSet U = CharSet.Unicode;
+        const string Winspool = "winspool.drv";
 
-        [StructLayout(LayoutKind.Sequential, CharSet = U)]
-        struct PI2
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct PrinterInfo2
         {
             public string Server, Name, Share, Port, Driver, Comment, Location;
             public IntPtr DevMode;
@@ -126,51 +125,51 @@ namespace LorlaTro.Setup
             public IntPtr Security;
             public uint Attributes, Priority, DefPriority, Start, Until, Status, Jobs, Ppm;
         }
-        [StructLayout(LayoutKind.Sequential, CharSet = U)]
-        struct PO1 { public string Name; }
-        [StructLayout(LayoutKind.Sequential, CharSet = U)]
-        struct PD { public string Datatype; public IntPtr DevMode; public uint Access; }
-        [StructLayout(LayoutKind.Sequential, CharSet = U)]
-        struct DOC1 { public string Doc, Output, Datatype; }
-        [StructLayout(LayoutKind.Sequential, CharSet = U)]
-        struct DI3 { public uint Version; public string Name, Env, DriverPath, DataFile, ConfigFile, Help, Dependent, Monitor, Datatype; }
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct PortInfo1 { public string Name; }
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct PrinterDefaults { public string Datatype; public IntPtr DevMode; public uint Access; }
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct DocInfo1 { public string Doc, Output, Datatype; }
+        [StructLayout(LayoutKind.Sequential, CharSet = CharSet.Unicode)]
+        struct DriverInfo3 { public uint Version; public string Name, Env, DriverPath, DataFile, ConfigFile, Help, Dependent, Monitor, Datatype; }
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool EnumPrinters(uint flags, string name, uint level, IntPtr b, uint cb, out uint need, out uint n);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool EnumPorts(string name, uint level, IntPtr b, uint cb, out uint need, out uint n);
-        [DllImport(W, CharSet = U, SetLastError = true)]
-        static extern bool OpenPrinter(string name, out IntPtr h, ref PD d);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern bool OpenPrinter(string name, out IntPtr h, ref PrinterDefaults d);
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool ClosePrinter(IntPtr h);
-        [DllImport(W, CharSet = U, SetLastError = true)]
-        static extern uint StartDocPrinter(IntPtr h, uint level, ref DOC1 d);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern uint StartDocPrinter(IntPtr h, uint level, ref DocInfo1 d);
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool StartPagePrinter(IntPtr h);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool WritePrinter(IntPtr h, byte[] b, uint cb, out uint done);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool EndPagePrinter(IntPtr h);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool EndDocPrinter(IntPtr h);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool DeletePrinter(IntPtr h);
-        [DllImport(W, CharSet = U, SetLastError = true)]
-        static extern IntPtr AddPrinter(string server, uint level, ref PI2 p);
-        [DllImport(W, CharSet = U, SetLastError = true)]
-        static extern bool AddPrinterDriverEx(string server, uint level, ref DI3 d, uint flags);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern IntPtr AddPrinter(string server, uint level, ref PrinterInfo2 p);
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
+        static extern bool AddPrinterDriverEx(string server, uint level, ref DriverInfo3 d, uint flags);
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool GetPrinterDriverDirectory(string server, string env, uint level, StringBuilder b, uint cb, out uint need);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool SetDefaultPrinter(string name);
-        [DllImport(W, CharSet = U, SetLastError = true)]
+        [DllImport(Winspool, CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool XcvData(IntPtr h, string cmd, byte[] b, uint cb, byte[] o, uint cbo, out uint need, out uint status);
-        [DllImport("kernel32", CharSet = U, SetLastError = true)]
+        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool GetDefaultCommConfig(string port, byte[] cc, ref uint size);
-        [DllImport("kernel32", CharSet = U, SetLastError = true)]
+        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool SetDefaultCommConfig(string port, byte[] cc, uint size);
-        [DllImport("kernel32", CharSet = U, SetLastError = true)]
+        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern SafeFileHandle CreateFile(string name, uint access, uint share, IntPtr sec, uint how, uint flags, IntPtr tpl);
-        [DllImport("kernel32", CharSet = U, SetLastError = true)]
+        [DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
         static extern bool WriteFile(SafeFileHandle h, byte[] b, uint cb, out uint done, IntPtr ov);
 
         static Exception Fail(string msg)
@@ -198,17 +197,17 @@ namespace LorlaTro.Setup
             return l;
         }
 
-        static List<PI2> Printers()
+        static List<PrinterInfo2> Printers()
         {
             // PRINTER_ENUM_LOCAL | PRINTER_ENUM_CONNECTIONS
-            return EnumAll<PI2>((IntPtr b, uint cb, out uint need, out uint n) => EnumPrinters(6, null, 2, b, cb, out need, out n),
+            return EnumAll<PrinterInfo2>((IntPtr b, uint cb, out uint need, out uint n) => EnumPrinters(6, null, 2, b, cb, out need, out n),
                 "Windows could not list the printers. Is the Print Spooler service running?");
         }
 
         static IntPtr Open(string name, uint access, string err)
         {
             IntPtr h;
-            var d = new PD { Access = access };
+            var d = new PrinterDefaults { Access = access };
             if (!OpenPrinter(name, out h, ref d)) throw Fail(err);
             return h;
         }
@@ -362,7 +361,7 @@ namespace LorlaTro.Setup
             var h = Open(printer, 8, "Windows has no printer called \"" + printer + "\".");
             try
             {
-                var d = new DOC1 { Doc = doc, Datatype = "RAW" };
+                var d = new DocInfo1 { Doc = doc, Datatype = "RAW" };
                 if (StartDocPrinter(h, 1, ref d) == 0) throw Fail("Windows could not start printing on \"" + printer + "\".");
                 uint w;
                 var ok = StartPagePrinter(h) && WritePrinter(h, data, (uint)data.Length, out w) && w == data.Length;
@@ -455,7 +454,7 @@ namespace LorlaTro.Setup
             foreach (var f in Directory.GetFiles(from)) File.Copy(f, Path.Combine(dir, Path.GetFileName(f)), true);
             Func<string, string> at = f => Path.Combine(dir, f);
             var deps = new List<string>(g.Dependent) { "UNIRES.DLL", "STDNAMES.GPD" };
-            var d = new DI3
+            var d = new DriverInfo3
             {
                 Version = 3, Name = name, Env = env, DriverPath = at("UNIDRV.DLL"), DataFile = at(g.DataFile), ConfigFile = at("UNIDRVUI.DLL"),
                 // ends in two nulls: the marshaller adds one
@@ -481,7 +480,7 @@ namespace LorlaTro.Setup
         static string MakePort(InstallRequest req)
         {
             if (!string.IsNullOrEmpty(req.UsbPort)) return req.UsbPort;
-            var have = EnumAll<PO1>((IntPtr b, uint cb, out uint need, out uint n) => EnumPorts(null, 1, b, cb, out need, out n), "Windows could not list the printer ports.");
+            var have = EnumAll<PortInfo1>((IntPtr b, uint cb, out uint need, out uint n) => EnumPorts(null, 1, b, cb, out need, out n), "Windows could not list the printer ports.");
             Func<string, bool> has = p => have.Any(x => x.Name.Equals(p, StringComparison.OrdinalIgnoreCase));
             if (!string.IsNullOrEmpty(req.Ip))
             {
@@ -512,7 +511,7 @@ namespace LorlaTro.Setup
         static void MakePrinter(string name, string driver, string port)
         {
             if (Printers().Any(p => name.Equals(p.Name, StringComparison.OrdinalIgnoreCase))) return;
-            var pi = new PI2 { Name = name, Port = port, Driver = driver, Datatype = "RAW", Processor = "winprint" };
+            var pi = new PrinterInfo2 { Name = name, Port = port, Driver = driver, Datatype = "RAW", Processor = "winprint" };
             var h = AddPrinter(null, 2, ref pi);
             if (h != IntPtr.Zero) ClosePrinter(h);
             // ERROR_PRINTER_ALREADY_EXISTS: reused
