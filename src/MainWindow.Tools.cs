@@ -84,10 +84,10 @@ namespace LorlaTro.Setup
                 var u = usbs.FirstOrDefault(x => x.GroupId == "TypeA");
                 var target = tgt();
                 // Also accept the printer chosen in "Send to".
-                var ci = ModelForTarget(target, installed);
+                var chosen = ModelForTarget(target, installed);
                 // Stop unless a TypeA printer is on USB or the chosen target resolves to a TypeA
                 // model.
-                if (u == null && (ci == null || ci.GroupId != "TypeA"))
+                if (u == null && (chosen == null || chosen.GroupId != "TypeA"))
                 {
                     MessageBox.Show(this, "Restore factory works on the BC-85 family and the BCP Bluetooth printers. Connect the printer with the USB cable, or choose it under \"Send to\".", "LorlaTro", MessageBoxButton.OK, MessageBoxImage.Information);
                     return;
