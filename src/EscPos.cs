@@ -21,7 +21,7 @@ namespace LorlaTro.Setup
 
         static byte[] Frame(byte cmd, List<byte> p)
         {
-            var f = new List<byte> { 0x1F, 0x1B, 0x1F, cmd, (byte)p.Count, (byte)(p.Count >> 8) };
+            var f = new List<byte> { 0x1F, ESC, 0x1F, cmd, (byte)p.Count, (byte)(p.Count >> 8) };
             f.AddRange(p);
             f.Add(f.Skip(3).Aggregate((byte)0, (x, b) => (byte)(x ^ b)));
             return f.ToArray();

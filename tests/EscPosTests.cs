@@ -7,7 +7,6 @@ namespace LorlaTro.Setup.Tests
 {
     public class EscPosTests
     {
-        static PrinterModel F(string n) { return Catalog.Find(n); }
         static string Bad(Func<byte[]> a) { return Assert.Throws<ArgumentException>(a).Message; }
 
         // Checks header, command, length and xor; returns the payload.
@@ -22,7 +21,7 @@ namespace LorlaTro.Setup.Tests
         [Fact]
         public void TestReceiptFitsPaperAndCutter()
         {
-            var s = Encoding.ASCII.GetString(EscPos.TestReceipt(F("BCP58B"), new string('x', 30), "COM3 – BT"));
+            var s = Encoding.ASCII.GetString(EscPos.TestReceipt(Catalog.Find("BCP58B"), new string('x', 30), "COM3 – BT"));
             Assert.Contains("\n" + new string('-', 32) + "\n", s);
             Assert.Contains("x\nxxxxxxx\nConnection: COM3 - BT\nModel: LorlaTro BCP58B\n", s);
             Assert.DoesNotContain("\x1DV", s);
@@ -35,12 +34,12 @@ namespace LorlaTro.Setup.Tests
         public void DensityPerFamily()
         {
             int def;
-            Assert.Equal("Normal", EscPos.DensityLevels(F("BC-88AC"), out def)[def]);
+            Assert.Equal("Normal", EscPos.DensityLevels(Catalog.Find("BC-88AC"), out def)[def]);
             // TypeB has 5 levels and carries the baud (19200 = 0x4B00); TypeC has 4, TypeA 3.
-            Assert.Equal(new byte[] { 4, 0, 0x4B, 0, 0 }, Payload(EscPos.SetDensity(F("BC-88AC"), 4, 19200), 4));
-            Assert.Equal(new byte[] { 3 }, Payload(EscPos.SetDensity(F("BC-95AC"), 3, 0), 4));
-            Bad(() => EscPos.SetDensity(F("BC-88AC"), 2, 1234));
-            Bad(() => EscPos.SetDensity(F("BC-85AC"), 3, 19200));
+            Assert.Equal(new byte[] { 4, 0, 0x4B, 0, 0 }, Payload(EscPos.SetDensity(Catalog.Find("BC-88AC"), 4, 19200), 4));
+            Assert.Equal(new byte[] { 3 }, Payload(EscPos.SetDensity(Catalog.Find("BC-95AC"), 3, 0), 4));
+            Bad(() => EscPos.SetDensity(Catalog.Find("BC-88AC"), 2, 1234));
+            Bad(() => EscPos.SetDensity(Catalog.Find("BC-85AC"), 3, 19200));
             Bad(() => EscPos.SetDensity(null, 0, 19200));
         }
 
@@ -59,7 +58,7 @@ namespace LorlaTro.Setup.Tests
                 Bad(() => EscPos.Bluetooth("Till", pin));
             Bad(() => EscPos.SetBaud(null, 1234));
             // TypeB keeps baud with density
-            Bad(() => EscPos.SetBaud(F("BC-88AC"), 19200));
+            Bad(() => EscPos.SetBaud(Catalog.Find("BC-88AC"), 19200));
         }
     }
 }
