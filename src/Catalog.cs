@@ -16,7 +16,7 @@ namespace LorlaTro.Setup
         public string ArchX64 = "x64";
         public string ArchX86 = "x86";
         public string InfFile;
-        public string DataFile;         // unidrive: .gpd
+        public string DataFile;         // Unidrv: .gpd
         public string[] Dependent;
         public bool FilesAtRoot;
         public string Description;
