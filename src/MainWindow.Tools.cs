@@ -341,8 +341,8 @@ namespace LorlaTro.Setup
                 levelBox.SelectedIndex = labels.Length - 1;
                 // Only TypeB models show the baud-rate controls, because that family stores
                 // density together with baud.
-                var s80 = m != null && m.GroupId == "TypeB";
-                baudPanel.Visibility = s80 ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
+                var withBaud = m != null && m.GroupId == "TypeB";
+                baudPanel.Visibility = withBaud ? System.Windows.Visibility.Visible : System.Windows.Visibility.Collapsed;
                 baudNote.Visibility = baudPanel.Visibility;
                 note.Text = labels.Length + " levels for this printer. Factory setting: " + labels[def].Trim() + ".";
             };
